@@ -1,0 +1,12 @@
+namespace Konbini.Core;
+
+/// <summary>
+/// Visual styles for the matte.
+/// </summary>
+public enum MatteStyle
+{
+    Classic,
+    StoreFascia,
+    NightWindow,
+    Receipt
+}

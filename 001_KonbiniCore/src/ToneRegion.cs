@@ -1,0 +1,12 @@
+namespace Konbini.Core;
+
+/// <summary>
+/// Tonal ranges, listed from darkest to brightest.
+/// </summary>
+public enum ToneRegion
+{
+    Blacks,
+    Shadows,
+    Highlights,
+    Whites
+}

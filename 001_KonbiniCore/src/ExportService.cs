@@ -36,7 +36,7 @@ public sealed class ExportService(IPhotoDecoder decoder)
             progress?.Report(new TransferProgress("developing", .25, true));
             // Exposure text is only drawn on a frame, so metadata is reread only when a frame will
             // show it and none was loaded.
-            if (item.Metadata.Exposure.Length == 0 && item.Edit.Frame != FrameStyle.None && item.Edit.ExposureText)
+            if (item.Metadata.Exposure.Length == 0 && item.Edit.Frame != FrameMode.None && item.Edit.ExposureText)
                 item = item with { Metadata = PhotoReader.RefreshMetadata(item.Path, item.Metadata) };
             var meta = item.Edit.LookId is "the-usual-native-v3" or "the-usual-native-v2"
                 ? item.Metadata with { RawExposureBias = item.Metadata.RawExposureBias ?? FujiRawMetadata.ExposureBias(item.Path) }
@@ -46,7 +46,7 @@ public sealed class ExportService(IPhotoDecoder decoder)
             progress?.Report(new TransferProgress("preparing output", .5, false));
             var pages = FrameEngine.PageCount(developed.Width, developed.Height, item.Edit.Frame);
             var extension = format switch { ExportFormat.Png => ".png", ExportFormat.Tiff16 => ".tif", _ => ".jpg" };
-            var stem = options.NamePrefix + System.IO.Path.GetFileNameWithoutExtension(item.Path) + (item.Edit.Frame == FrameStyle.None ? "-edited" : "-framed");
+            var stem = options.NamePrefix + System.IO.Path.GetFileNameWithoutExtension(item.Path) + (item.Edit.Frame == FrameMode.None ? "-edited" : "-framed");
             Directory.CreateDirectory(folder);
             // Tries "stem", then "stem (2)", "stem (3)" and so on until every page name of one
             // attempt can be created, so a multi-page set never shares a number with an older set.
@@ -76,7 +76,7 @@ public sealed class ExportService(IPhotoDecoder decoder)
             }
             // The unframed, full-size 16-bit TIFF path writes the developed image directly and
             // needs no intermediate bitmap, hence null there.
-            using var singleFloat = format == ExportFormat.Tiff16 && item.Edit.Frame == FrameStyle.None && options.Resolution == TransferResolution.Original ? null : format == ExportFormat.Tiff16 ? ImageEngine.ToFloatBitmap(developed) : ImageEngine.ToBitmap(developed);
+            using var singleFloat = format == ExportFormat.Tiff16 && item.Edit.Frame == FrameMode.None && options.Resolution == ExportResolution.Original ? null : format == ExportFormat.Tiff16 ? ImageEngine.ToFloatBitmap(developed) : ImageEngine.ToBitmap(developed);
             for (var page = 0; page < pages; page++)
             {
                 cancellation.ThrowIfCancellationRequested();
@@ -84,7 +84,7 @@ public sealed class ExportService(IPhotoDecoder decoder)
                 // 0.5 reports 0.5 + 0.49 * 1.5 / 2 = 0.8675.
                 void Pixels(double fraction) => progress?.Report(new TransferProgress($"encoding {page + 1} / {pages}", .5 + .49 * (page + fraction) / pages, false));
                 Pixels(0);
-                if (format == ExportFormat.Tiff16 && item.Edit.Frame == FrameStyle.None && options.Resolution == TransferResolution.Original)
+                if (format == ExportFormat.Tiff16 && item.Edit.Frame == FrameMode.None && options.Resolution == ExportResolution.Original)
                 {
                     TiffCodec.Write(streams[page], developed, cancellation, Pixels);
                     metadata?.ApplyTiff(streams[page], developed.Width, developed.Height);
@@ -95,8 +95,8 @@ public sealed class ExportService(IPhotoDecoder decoder)
                 }
                 // The unframed case copies the shared bitmap because each page's bitmap is
                 // disposed at the end of the iteration.
-                using var unresized = item.Edit.Frame == FrameStyle.None ? singleFloat!.Copy() : FrameEngine.Render(singleFloat!, item.Metadata, item.Edit, page, 4000);
-                using var resized = options.Resolution == TransferResolution.Original ? null : options.Resize(unresized);
+                using var unresized = item.Edit.Frame == FrameMode.None ? singleFloat!.Copy() : FrameEngine.Render(singleFloat!, item.Metadata, item.Edit, page, 4000);
+                using var resized = options.Resolution == ExportResolution.Original ? null : options.Resize(unresized);
                 var rendered = resized ?? unresized;
                 cancellation.ThrowIfCancellationRequested();
                 if (format == ExportFormat.Tiff16)

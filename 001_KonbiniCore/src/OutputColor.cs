@@ -42,4 +42,7 @@ public static class OutputColor
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(header, ~crc);
         destination.Write(header);
     }
+
+    // SKELETON (issue 7): replace with the real implementation.
+    public static void Write(SkiaSharp.SKData encoded, Stream destination, ExportFormat format, byte[]? exif) => throw new NotImplementedException();
 }

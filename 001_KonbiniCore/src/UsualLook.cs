@@ -150,11 +150,11 @@ public sealed class UsualLook : IPhotoLook
         // The color goes back into encoded space because the HSL and curve steps work on encoded
         // values.
         c=ColorMath.Pow(c,1/1.8f);
-        c=Curves(Hsl(c,profile),profileCurves);
+        c=Curves(Hsl(c,Adjustment(profile)),profileCurves);
         // Contrast scales the color around 0.5. For example, Contrast2012 100 gives a slope of
         // 1.65.
         c=Vector3.Clamp((c-new Vector3(.5f))*(1+preset.GetValueOrDefault("Contrast2012")/100*.65f)+new Vector3(.5f),Vector3.Zero,Vector3.One);
-        c=Curves(Hsl(c,preset),presetCurves);
+        c=Curves(Hsl(c,Adjustment(preset)),presetCurves);
         var hsvColor=ColorMath.RgbToHsv(c);
         // Vibrance is weighted by 1-S, so muted colors gain more. For example, S 0.2 with Vibrance
         // 50 gives a factor of 1.4.
@@ -170,7 +170,13 @@ public sealed class UsualLook : IPhotoLook
     /// The per-channel curve is applied first, then the master curve.
     /// </summary>
     private static Vector3 Curves(Vector3 x,Curve[] curves)=>new(curves[0].At(curves[1].At(x.X)),curves[0].At(curves[2].At(x.Y)),curves[0].At(curves[3].At(x.Z)));
-    private static Vector3 Hsl(Vector3 x,Dictionary<string,float> values)
+    static readonly string[] ChannelNames={"HueAdjustment","SaturationAdjustment","LuminanceAdjustment"};
+    /// <summary>
+    /// Looks up an XMP adjustment by band and HslChannel index, so the same Hsl step serves the
+    /// XMP values here and HslSettings.
+    /// </summary>
+    private static Func<int,int,float> Adjustment(Dictionary<string,float> values)=>(band,channel)=>values.GetValueOrDefault(ChannelNames[channel]+HueNames[band]);
+    internal static Vector3 Hsl(Vector3 x,Func<int,int,float> values)
     {
         var hsv=ColorMath.RgbToHsv(x);float hue=0,sat=0,lum=0,weight=0;
         for(int i=0;i<HueNames.Length;i++)
@@ -179,9 +185,9 @@ public sealed class UsualLook : IPhotoLook
             // at most 60 degrees apart, so every hue gets some weight.
             float d=MathF.Abs(hsv.X*360-HueCenters[i]);d=MathF.Min(d,360-d);
             float w=Math.Max(0,1-d/45);weight+=w;
-            hue+=w*values.GetValueOrDefault("HueAdjustment"+HueNames[i]);
-            sat+=w*values.GetValueOrDefault("SaturationAdjustment"+HueNames[i]);
-            lum+=w*values.GetValueOrDefault("LuminanceAdjustment"+HueNames[i]);
+            hue+=w*values(i,0);
+            sat+=w*values(i,1);
+            lum+=w*values(i,2);
         }
         // Adjustments are averaged over the weights. A hue value of 100 divided by 720 is a 50
         // degree turn, and a saturation or luminance value of 100 doubles that component before

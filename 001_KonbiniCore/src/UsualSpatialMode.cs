@@ -9,5 +9,6 @@ public enum UsualSpatialMode
     None,
     HazeOnly,
     TextureOnly,
-    ClaritySensitivity
+    ClaritySensitivity,
+    MatchObservedRaf
 }

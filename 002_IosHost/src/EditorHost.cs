@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Konbini.Core;
+using Konbini.IosHost;
 using SkiaSharp;
 
 internal sealed class EditorHost
@@ -162,9 +163,11 @@ internal sealed class EditorHost
                 case "redo": Active(r).EndChangeGroup(); Active(r).Redo(); break;
                 case "reset": Active(r).Change(new EditRecipe { ToneCurve = new() }); break;
                 case "apply":
+                {
                     var recipe = Active(r).Edit;
                     foreach (var selected in r.GetProperty("selected").EnumerateArray()) session.Photos.First(p => p.Id == selected.GetString()).Change(recipe);
                     break;
+                }
                 case "remove":
                     var ids = r.GetProperty("selected").EnumerateArray().Select(p => p.GetString()!).ToHashSet();
                     session.Photos.RemoveAll(p => ids.Contains(p.Id));
@@ -352,7 +355,7 @@ internal sealed class EditorHost
                             if (Bool(r, "crop")) input = input with { Crop = new(0, 0, 1, 1) };
                             var preview = decoded; if (Bool(r, "draft")) preview = ImageEngine.ResizePreview(decoded, 900, token);
                             PhotoHistogram? inputHistogram = null;
-                            var output = ImageEngine.Render(preview, input, metadata!, legacy, token, inputImage: img => inputHistogram = PhotoHistogram.Create(img, false, token));
+                            var output = ImageEngine.Render(preview, input, metadata!, legacy, token, beforeToneCurve: img => inputHistogram = PhotoHistogram.Create(img, false, token));
                             var histogram = PhotoHistogram.Create(output, true, token);
                             using var bitmap = ImageEngine.ToBitmap(output);
                             int pages = FrameEngine.PageCount(output.OriginalWidth, output.OriginalHeight, input.Frame); int page = Math.Clamp(r.GetProperty("page").GetInt32(), 0, pages - 1);

@@ -20,7 +20,8 @@ public sealed record CropRegion(float X, float Y, float Width, float Height)
             throw new InvalidDataException("invalid non-finite crop");
         var x = Math.Clamp(X, 0, 1 - MinimumSize);
         var y = Math.Clamp(Y, 0, 1 - MinimumSize);
-        return new(x, y, Math.Clamp(Width, MinimumSize, 1 - x), Math.Clamp(Height, MinimumSize, 1 - y));
+        // 1 - x can fall a rounding step below MinimumSize, and Clamp throws when its bounds cross.
+        return new(x, y, Math.Clamp(Width, MinimumSize, Math.Max(MinimumSize, 1 - x)), Math.Clamp(Height, MinimumSize, Math.Max(MinimumSize, 1 - y)));
     }
 
     /// <summary>

@@ -16,6 +16,8 @@ public sealed record HslSettings
 
     public HslSettings With(ColorBand band, HslChannel channel, float value)
     {
+        // The host casts the channel from a number, and an undefined one would index another band.
+        if (!Enum.IsDefined(band) || !Enum.IsDefined(channel)) throw new InvalidDataException("unsupported HSL band or channel");
         var values = (float[])Values.Clone();
         values[(int)band * 3 + (int)channel] = value;
         return new() { Values = values };
@@ -36,12 +38,16 @@ public sealed record HslSettings
     {
         if (Values.All(v => v == 0)) return;
         var values = Values;
-        Func<int, int, float> adjustment = (band, channel) => values[band * 3 + channel];
         Parallel.For(0, image.Height, new ParallelOptions { CancellationToken = token, MaxDegreeOfParallelism = Math.Min(8, Environment.ProcessorCount) }, y =>
         {
+            // The step files a grey pixel under red (hue 0), so luminance is weighted by the
+            // pixel's saturation: greys belong to no band and keep their brightness.
+            var saturation = 0f;
+            Func<int, int, float> adjustment = (band, channel) => values[band * 3 + channel] * (channel == (int)HslChannel.Luminance ? saturation : 1);
             for (var i = y * image.Width * 3; i < (y + 1) * image.Width * 3; i += 3)
             {
                 var encoded = new Vector3(ColorMath.Encode(image.Pixels[i]), ColorMath.Encode(image.Pixels[i + 1]), ColorMath.Encode(image.Pixels[i + 2]));
+                saturation = ColorMath.RgbToHsv(encoded).Y;
                 var shifted = UsualLook.Hsl(encoded, adjustment);
                 image.Pixels[i] = ColorMath.Decode(shifted.X);
                 image.Pixels[i + 1] = ColorMath.Decode(shifted.Y);

@@ -1,9 +1,9 @@
 namespace Konbini.Core;
 
 /// <summary>
-/// A look as the app lists it. Installed is true for the look whose assets the user installs.
+/// A look as the app lists it.
 /// </summary>
-public sealed record LookDescription(string Id, string Name, string Fidelity, bool Installed = false);
+public sealed record LookDescription(string Id, string Name, string Fidelity);
 
 /// <summary>
 /// The looks that recipes may name, and the instance that renders each.
@@ -12,7 +12,7 @@ public static class LookCatalog
 {
     public static IReadOnlyList<LookDescription> All { get; } =
     [
-        new("the-usual", "The Usual", UsualLook.Fidelity, true),
+        new("the-usual", "The Usual", UsualLook.Fidelity),
         new("the-usual-native-v1", "The Usual (native v1)", NativeUsualLook.Fidelity),
         new("the-usual-native-v2", "The Usual (native v2)", RefinedUsualLook.Fidelity),
         new("the-usual-native-v3", "The Usual (native v3)", ShadowUsualLook.Fidelity),

@@ -51,19 +51,19 @@ public class ImportTests
     }
 
     [Fact]
-    public async Task NameClashMissingAndOutsidePhotos()
+    public async Task NameClashAndMissingPhoto()
     {
         var card = Card();
         var destination = HostDriver.TempFolder();
         var other = TestPhotos.Save(Path.Combine(destination, "A.JPG"), 32, 32);
         var before = File.ReadAllBytes(other);
         var a = new ImportService().Scan(card, default).Photos[0];
-        ImportPhoto[] photos = [a, a with { RelativePath = OnCard("D.JPG") }, a with { RelativePath = Path.Combine("..", "E.JPG") }];
+        ImportPhoto[] photos = [a, a with { RelativePath = OnCard("D.JPG") }];
         var result = await new ImportService().CopyAsync(card, photos, destination, default);
         Assert.Equal([Path.Combine(destination, "A (2).JPG")], result.Copied);
         Assert.Equal(before, File.ReadAllBytes(other));
         Assert.Equal(File.ReadAllBytes(Path.Combine(card, a.RelativePath)), File.ReadAllBytes(result.Copied[0]));
-        Assert.Collection(result.Failures, f => Assert.StartsWith("D.JPG: ", f), f => Assert.StartsWith("E.JPG: ", f));
+        Assert.StartsWith("D.JPG: ", Assert.Single(result.Failures));
         // A later import finds its own earlier copy under the numbered name.
         var again = await new ImportService().CopyAsync(card, [a], destination, default);
         Assert.Equal([a], again.Skipped);

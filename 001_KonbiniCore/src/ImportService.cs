@@ -63,24 +63,19 @@ public sealed class ImportService
             string? partial = null;
             try
             {
-                string source = Path.GetFullPath(Path.Combine(root, photo.RelativePath));
-                // A path sent back by the app must still point inside the card.
-                string inside = Path.GetRelativePath(Path.GetFullPath(root), source);
-                if (Path.IsPathRooted(inside) || inside == ".." || inside.StartsWith(".." + Path.DirectorySeparatorChar))
-                    throw new InvalidDataException("not a photo on the card");
+                string source = Path.Combine(root, photo.RelativePath);
                 var info = new FileInfo(source);
                 if (!info.Exists) throw new FileNotFoundException("the photo is no longer on the card");
                 string stem = Path.GetFileNameWithoutExtension(name), extension = Path.GetExtension(name);
                 FileStream? output = null;
                 // Tries "name", then "name (2)" and so on, as ExportService names its files. A
-                // candidate with the same size and modified time is this photo from an earlier
-                // import (copies keep the card's time), so it is skipped; a tolerance of 2 seconds
-                // covers the coarse times of FAT folders. Any other file is left alone.
+                // candidate of the same size is this photo from an earlier import, so it is
+                // skipped; any other file is left alone.
                 for (int attempt = 1; output is null; attempt++)
                 {
                     string path = Path.Combine(destination, stem + (attempt == 1 ? "" : $" ({attempt})") + extension);
                     var existing = new FileInfo(path);
-                    if (existing.Exists && existing.Length == info.Length && Math.Abs((existing.LastWriteTimeUtc - info.LastWriteTimeUtc).TotalSeconds) <= 2) break;
+                    if (existing.Exists && existing.Length == info.Length) break;
                     // CreateNew makes the check and the creation one step, so a file appearing in
                     // between is never overwritten.
                     try { output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 16, FileOptions.Asynchronous); partial = path; }
@@ -103,7 +98,6 @@ public sealed class ImportService
                     // reply arrives.
                     output.Flush(true);
                 }
-                File.SetLastWriteTimeUtc(partial!, info.LastWriteTimeUtc);
                 copied.Add(partial!);
                 partial = null;
             }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using SkiaSharp;
+using static Konbini.Tests.TestPhotos;
 
 namespace Konbini.Tests;
 
@@ -9,31 +10,6 @@ namespace Konbini.Tests;
 /// </summary>
 public class RawTests
 {
-    sealed record E(ushort Tag, ushort Type, byte[] Data);
-
-    static E Long(ushort tag, params uint[] v) => new(tag, 4, v.SelectMany(BitConverter.GetBytes).ToArray());
-    static E Short(ushort tag, params ushort[] v) => new(tag, 3, v.SelectMany(BitConverter.GetBytes).ToArray());
-    static E Ascii(ushort tag, string v) => new(tag, 2, [.. System.Text.Encoding.ASCII.GetBytes(v), 0]);
-    static E Bytes(ushort tag, params byte[] v) => new(tag, 1, v);
-    static E Ratio(ushort tag, ushort type, params int[] v) => new(tag, type, v.SelectMany(BitConverter.GetBytes).ToArray());
-
-    static int Size(List<E> ifd) => 6 + ifd.Count * 12 + ifd.Sum(e => e.Data.Length > 4 ? (e.Data.Length + 1) & ~1 : 0);
-
-    /// <summary>Writes an IFD at the stream's position, its long values after the entries.</summary>
-    static void Write(BinaryWriter w, List<E> ifd)
-    {
-        var extra = (int)w.BaseStream.Position + 6 + ifd.Count * 12;
-        w.Write((ushort)ifd.Count);
-        foreach (var e in ifd)
-        {
-            w.Write(e.Tag); w.Write(e.Type); w.Write(e.Data.Length / (e.Type switch { 3 => 2, 4 => 4, 5 or 10 => 8, _ => 1 }));
-            if (e.Data.Length > 4) { w.Write(extra); extra += (e.Data.Length + 1) & ~1; }
-            else w.Write(e.Data.Concat(new byte[4 - e.Data.Length]).ToArray());
-        }
-        w.Write(0);
-        foreach (var e in ifd.Where(e => e.Data.Length > 4)) { w.Write(e.Data); if (e.Data.Length % 2 == 1) w.Write((byte)0); }
-    }
-
     /// <summary>
     /// A 64x48 little-endian DNG 1.4: IFD0 is a 32x24 baseline JPEG preview with the camera and
     /// colour tags (identity ColorMatrix1, AsShotNeutral 0.5 1 0.8 unless asShot is false), and
@@ -50,26 +26,26 @@ public class RawTests
         var raw = new byte[64 * 48 * 2];
         for (int y = 0; y < 48; y++) for (int x = 0; x < 64; x++)
             BitConverter.TryWriteBytes(raw.AsSpan((y * 64 + x) * 2), (ushort)(256 + 3839 * (0.1f + 0.5f * x / 64) * neutral[(y & 1) + (x & 1)]));
-        List<E> Ifd0(uint sub, uint strip) =>
+        List<Entry> Ifd0(uint sub, uint strip) =>
         [
             Long(254, 1), Long(256, 32), Long(257, 24), Short(258, 8, 8, 8), Short(259, 7), Short(262, 6),
             Ascii(271, "Konbini"), Ascii(272, "Test DNG"), Long(273, strip), Short(274, 1), Short(277, 3), Long(278, 24),
             Long(279, (uint)jpeg.Length), Long(330, sub), Bytes(50706, 1, 4, 0, 0), Ascii(50708, "Konbini Test DNG"),
             Ratio(50721, 10, 1, 1, 0, 1, 0, 1, 0, 1, 1, 1, 0, 1, 0, 1, 0, 1, 1, 1),
-            .. asShot ? [Ratio(50728, 5, 1, 2, 1, 1, 4, 5)] : Array.Empty<E>(), Short(50778, 21),
+            .. asShot ? [Ratio(50728, 5, 1, 2, 1, 1, 4, 5)] : Array.Empty<Entry>(), Short(50778, 21),
         ];
-        List<E> Sub(uint strip) =>
+        List<Entry> Sub(uint strip) =>
         [
             Long(254, 0), Long(256, 64), Long(257, 48), Short(258, 16), Short(259, 1), Short(262, 32803), Long(273, strip),
             Short(277, 1), Long(278, 48), Long(279, (uint)raw.Length), Short(33421, 2, 2), Bytes(33422, 0, 1, 1, 2),
             Long(50714, 256), Long(50717, 4095),
         ];
         // Entry sizes do not depend on the offsets, so the layout is measured with zeros.
-        var subAt = 8 + Size(Ifd0(0, 0)); var jpegAt = subAt + Size(Sub(0));
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("II*\0"u8); w.Write(8);
-        Write(w, Ifd0((uint)subAt, (uint)jpegAt)); Write(w, Sub((uint)(jpegAt + jpeg.Length)));
-        w.Write(jpeg); w.Write(raw);
+        var subAt = 8 + IfdSize(Ifd0(0, 0)); var jpegAt = subAt + IfdSize(Sub(0));
+        using var file = File.Create(path);
+        file.Write("II*\0"u8); file.Write(BitConverter.GetBytes(8));
+        WriteIfd(file, Ifd0((uint)subAt, (uint)jpegAt)); WriteIfd(file, Sub((uint)(jpegAt + jpeg.Length)));
+        file.Write(jpeg); file.Write(raw);
         return path;
     }
 

@@ -47,17 +47,17 @@ static class TestPhotos
         };
         var gps = exif.Gps ? new List<Entry>
         {
-            Ascii(0x0001, "N"), new(0x0002, 5, 3, Rationals((35, 1), (30, 1), (0, 1))),
-            Ascii(0x0003, "E"), new(0x0004, 5, 3, Rationals((139, 1), (15, 1), (0, 1))),
+            Ascii(0x0001, "N"), Ratio(0x0002, 5, 35, 1, 30, 1, 0, 1),
+            Ascii(0x0003, "E"), Ratio(0x0004, 5, 139, 1, 15, 1, 0, 1),
         } : null;
         // Offsets are from the TIFF header: IFD0 at 8, then the Exif IFD, then the GPS IFD, each
-        // followed by its own out-of-line values.
-        int Size(List<Entry> entries) => 2 + entries.Count * 12 + 4 + entries.Sum(e => e.Data.Length > 4 ? e.Data.Length + e.Data.Length % 2 : 0);
-        ifd0.Add(new(0x8769, 4, 1, BitConverter.GetBytes(0u)));
-        if (gps is not null) ifd0.Add(new(0x8825, 4, 1, BitConverter.GetBytes(0u)));
-        int subOffset = 8 + Size(ifd0), gpsOffset = subOffset + Size(sub);
-        ifd0[ifd0.FindIndex(e => e.Tag == 0x8769)] = new(0x8769, 4, 1, BitConverter.GetBytes((uint)subOffset));
-        if (gps is not null) ifd0[ifd0.FindIndex(e => e.Tag == 0x8825)] = new(0x8825, 4, 1, BitConverter.GetBytes((uint)gpsOffset));
+        // followed by its own out-of-line values. Entry sizes do not depend on the pointers'
+        // values, so the layout is measured with zeros.
+        ifd0.Add(Long(0x8769, 0));
+        if (gps is not null) ifd0.Add(Long(0x8825, 0));
+        int subOffset = 8 + IfdSize(ifd0), gpsOffset = subOffset + IfdSize(sub);
+        ifd0[ifd0.FindIndex(e => e.Tag == 0x8769)] = Long(0x8769, (uint)subOffset);
+        if (gps is not null) ifd0[ifd0.FindIndex(e => e.Tag == 0x8825)] = Long(0x8825, (uint)gpsOffset);
         var tiff = new MemoryStream();
         tiff.Write("II*\0"u8); tiff.Write(BitConverter.GetBytes(8u));
         WriteIfd(tiff, ifd0); WriteIfd(tiff, sub);
@@ -73,17 +73,29 @@ static class TestPhotos
         return path;
     }
 
-    sealed record Entry(ushort Tag, ushort Type, uint Count, byte[] Data);
-
-    static Entry Ascii(ushort tag, string value) { var bytes = Encoding.ASCII.GetBytes(value + "\0"); return new(tag, 2, (uint)bytes.Length, bytes); }
-    static Entry Short(ushort tag, ushort value) => new(tag, 3, 1, BitConverter.GetBytes(value));
-    static Entry Rational(ushort tag, (uint, uint) value) => new(tag, 5, 1, Rationals(value));
-    static byte[] Rationals(params (uint N, uint D)[] values) => values.SelectMany(v => BitConverter.GetBytes(v.N).Concat(BitConverter.GetBytes(v.D))).ToArray();
-
-    static void WriteIfd(MemoryStream stream, List<Entry> entries)
+    /// <summary>One little-endian TIFF IFD entry; its count follows from the type's size.</summary>
+    internal sealed record Entry(ushort Tag, ushort Type, byte[] Data)
     {
-        long start = stream.Position;
-        long data = start + 2 + entries.Count * 12 + 4;
+        public int Count => Data.Length / (Type switch { 3 => 2, 4 => 4, 5 or 10 => 8, _ => 1 });
+    }
+
+    internal static Entry Long(ushort tag, params uint[] v) => new(tag, 4, v.SelectMany(BitConverter.GetBytes).ToArray());
+    internal static Entry Short(ushort tag, params ushort[] v) => new(tag, 3, v.SelectMany(BitConverter.GetBytes).ToArray());
+    internal static Entry Ascii(ushort tag, string v) => new(tag, 2, [.. Encoding.ASCII.GetBytes(v), 0]);
+    internal static Entry Bytes(ushort tag, params byte[] v) => new(tag, 1, v);
+    /// <summary>RATIONAL (type 5) or SRATIONAL (type 10) values, as numerator, denominator pairs.</summary>
+    internal static Entry Ratio(ushort tag, ushort type, params int[] v) => new(tag, type, v.SelectMany(BitConverter.GetBytes).ToArray());
+    static Entry Rational(ushort tag, (uint N, uint D) value) => Ratio(tag, 5, (int)value.N, (int)value.D);
+
+    internal static int IfdSize(List<Entry> entries) => 2 + entries.Count * 12 + 4 + entries.Sum(e => e.Data.Length > 4 ? e.Data.Length + e.Data.Length % 2 : 0);
+
+    /// <summary>
+    /// Writes an IFD in tag order at the stream's position (an offset from the TIFF header), its
+    /// long values after the entries.
+    /// </summary>
+    internal static void WriteIfd(Stream stream, List<Entry> entries)
+    {
+        long data = stream.Position + 2 + entries.Count * 12 + 4;
         var extra = new MemoryStream();
         stream.Write(BitConverter.GetBytes((ushort)entries.Count));
         foreach (var entry in entries.OrderBy(e => e.Tag))

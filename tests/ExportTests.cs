@@ -52,7 +52,8 @@ public class ExportTests
                 // Skia writes its own profile (an ICC_PROFILE segment, a PNG sRGB chunk); one remains.
                 var bytes = File.ReadAllBytes(files[i]);
                 int Count(string text) { var marker = System.Text.Encoding.Latin1.GetBytes(text); return Enumerable.Range(0, bytes.Length).Count(p => bytes.AsSpan(p).StartsWith(marker)); }
-                Assert.Equal(1, format switch { ExportFormat.Jpeg => Count("ICC_PROFILE"), ExportFormat.Png => Count("iCCP") + Count("\0\0\0\u0001sRGB"), _ => 1 });
+                if (format != ExportFormat.Tiff16)
+                    Assert.Equal(1, format == ExportFormat.Jpeg ? Count("ICC_PROFILE") : Count("iCCP") + Count("\0\0\0\u0001sRGB"));
                 var gps = directories.OfType<GpsDirectory>().FirstOrDefault()?.GetGeoLocation();
                 Assert.Equal(i == 0 && location ? 139.25 : null, gps?.Longitude);
             }

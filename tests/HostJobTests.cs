@@ -73,6 +73,7 @@ public class HostJobTests
         Assert.Equal(Id(state), Active(state));
         var metadata = photos.Single(p => p.GetProperty("Path").GetString() == exif).GetProperty("Metadata");
         Assert.Equal("X100V", metadata.GetProperty("Camera").GetString());
+        Assert.Equal("FUJIFILM", metadata.GetProperty("Manufacturer").GetString());
         Assert.Equal("23mm F2", metadata.GetProperty("Lens").GetString());
         Assert.Equal("23mm  f/2  1/250 sec  ISO 400", metadata.GetProperty("Exposure").GetString());
         Assert.StartsWith("some photos could not be opened: gone.jpg: ", state.GetProperty("warning").GetString());

@@ -8,19 +8,6 @@ namespace Konbini.Tests;
 public class MetadataTests
 {
     [Fact]
-    public void OpenShowsCameraLensAndExposure()
-    {
-        var path = TestPhotos.JpegWithExif(Path.Combine(HostDriver.TempFolder(), "a.jpg"), new());
-        using var driver = new HostDriver();
-        var metadata = driver.Result(new { op = "open", paths = new[] { path } })
-            .GetProperty("session").GetProperty("Photos")[0].GetProperty("Metadata");
-        Assert.Equal("X100V", metadata.GetProperty("Camera").GetString());
-        Assert.Equal("FUJIFILM", metadata.GetProperty("Manufacturer").GetString());
-        Assert.Equal("23mm F2", metadata.GetProperty("Lens").GetString());
-        Assert.Equal("23mm  f/2  1/250 sec  ISO 400", metadata.GetProperty("Exposure").GetString());
-    }
-
-    [Fact]
     public void RafHeaderGivesItsExposureBias()
     {
         var folder = HostDriver.TempFolder();

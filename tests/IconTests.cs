@@ -62,6 +62,7 @@ public class IconTests
             ["mark"] = [["path", new { d = "M2 2 L20 20" }], ["circle", new { cx = 12, cy = 12, r = 5 }],
                 ["rect", new { x = 2, y = 20, width = 4, height = "2.5" }], ["line", new { x1 = 22, y1 = 2, x2 = 22, y2 = 10 }]],
             ["blank"] = [],
+            ["rounded"] = [["rect", new { x = 4, y = 4, width = 16, height = 16, rx = 6 }]],
         }));
         var (code, error) = HostProcess.Run("--icons", listing, Path.Combine(root, "out"));
         Assert.True(code == 0, error);
@@ -74,5 +75,9 @@ public class IconTests
             Assert.True(mark.GetPixel(x, y).Alpha > 100, $"nothing drawn at {x},{y}");
         Assert.Equal(0, mark.GetPixel(40, 46).Alpha);
         Assert.All(blank.Pixels, p => Assert.Equal(0, p.Alpha));
+        // A rect with rx alone rounds its corners by rx both ways, as in SVG.
+        using var rounded = SKBitmap.Decode(Path.Combine(root, "out", "rounded.png"));
+        Assert.Equal(0, rounded.GetPixel(8, 8).Alpha);
+        Assert.True(rounded.GetPixel(24, 8).Alpha > 100);
     }
 }

@@ -37,6 +37,9 @@ public class RenderTests
         Assert.NotEqual(normal.GetProperty("histogram").GetRawText(), Render(before: true).GetProperty("histogram").GetRawText());
         Assert.Equal(720, Render(draft: true).GetProperty("width").GetInt32());
         Assert.Equal(1000, Render(crop: true).GetProperty("width").GetInt32());
+        // The native look spares a bright, saturated sky part of its saturation cut.
+        var sky = NativeUsualLook.Instance.Apply(new(ColorMath.Decode(20 / 255f), ColorMath.Decode(60 / 255f), 1));
+        Assert.True(ColorMath.Encode(sky.X) / ColorMath.Encode(sky.Z) < .2f, $"{sky}");
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public sealed class ExportService(IPhotoDecoder decoder)
             cancellation.ThrowIfCancellationRequested();
             options.Validate();
             var format = options.Format;
-            item.Edit.Validate();
+            item = item with { Edit = item.Edit.Validate() };
             // A missing look only matters when it would actually change pixels, so a zero amount
             // or a disabled look exports without it.
             if (item.Edit.UseLook && item.Edit.LookAmount > 0 && LookCatalog.Resolve(item.Edit.LookId, look) is null)

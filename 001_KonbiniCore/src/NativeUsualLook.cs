@@ -48,10 +48,10 @@ public sealed class NativeUsualLook : IPhotoLook
         // and above it applies fully.
         float strength = Math.Clamp(hsv.Y * 4, 0, 1);
         hsv.X = ColorMath.Wrap(hsv.X + strength * (2 * red - 2 * orange + 4 * yellow + 6 * green - 4 * blue) / 360);
-        // Bright, saturated colours lose up to 30% of the saturation cut below; for example V = 1
-        // and S = 1 gives skyProtect = 0.3.
+        // Bright, saturated colours are spared up to 30% of the saturation cut below; for example
+        // V = 1 and S = 1 gives skyProtect = 0.3.
         float skyProtect = 0.3f * Math.Clamp((hsv.Z - 0.6f) / 0.4f, 0, 1) * hsv.Y;
-        hsv.Y *= (1 - 0.05f * red - 0.02f * orange - 0.1f * yellow - 0.1f * green - 0.1f * aqua - 0.12f * blue) * (1 - skyProtect);
+        hsv.Y *= 1 - (0.05f * red + 0.02f * orange + 0.1f * yellow + 0.1f * green + 0.1f * aqua + 0.12f * blue) * (1 - skyProtect);
         hsv.Z *= 1 + strength * (0.02f * orange - 0.03f * green - 0.04f * blue);
         var rgb = ColorMath.HsvToRgb(hsv);
         rgb = new(Tone.At(rgb.X), Tone.At(rgb.Y), Tone.At(rgb.Z));

@@ -71,7 +71,8 @@ internal sealed class EditorHost
 
     public void Stop()
     {
-        foreach (var job in jobs.Values) job.Cancel();
+        // A job finishing meanwhile disposes its source; it needs no cancel then.
+        foreach (var job in jobs.Values) try { job.Cancel(); } catch (ObjectDisposedException) { }
         if (initialized) Save();
     }
 
@@ -80,8 +81,8 @@ internal sealed class EditorHost
         long id = r.GetProperty("id").GetInt64();
         string op = Str(r, "op");
         // Cancel is handled outside the try. It neither saves nor returns state, and an unknown
-        // target still answers true.
-        if (op == "cancel") { if (jobs.TryGetValue(r.GetProperty("target").GetInt64(), out var job)) job.Cancel(); Write(new { id, result = true }); return; }
+        // target, or one that has just finished and disposed its source, still answers true.
+        if (op == "cancel") { if (jobs.TryGetValue(r.GetProperty("target").GetInt64(), out var job)) try { job.Cancel(); } catch (ObjectDisposedException) { } Write(new { id, result = true }); return; }
         try
         {
             // Cleared on each command so a warning is only reported with the reply that caused it.

@@ -67,8 +67,9 @@ internal class Program
 				{
 					var type = element[0].GetString();
 					var attrs = element[1];
-					// A missing attribute counts as 0, and the invariant culture makes "1.5" parse
-					// the same under any locale.
+					// A missing attribute counts as 0, except that a rect's missing corner radius
+					// takes the other one's value, as in SVG; the invariant culture makes "1.5"
+					// parse the same under any locale.
 					float Attr(string key) => attrs.TryGetProperty(key, out var value) ? float.Parse(value.ToString(), CultureInfo.InvariantCulture) : 0;
 					switch (type)
 					{
@@ -80,7 +81,7 @@ internal class Program
 							canvas.DrawCircle(Attr("cx"), Attr("cy"), Attr("r"), paint);
 							break;
 						case "rect":
-							canvas.DrawRoundRect(new SkiaSharp.SKRect(Attr("x"), Attr("y"), Attr("x") + Attr("width"), Attr("y") + Attr("height")), Attr("rx"), Attr("ry"), paint);
+							canvas.DrawRoundRect(new SkiaSharp.SKRect(Attr("x"), Attr("y"), Attr("x") + Attr("width"), Attr("y") + Attr("height")), Attr(attrs.TryGetProperty("rx", out _) ? "rx" : "ry"), Attr(attrs.TryGetProperty("ry", out _) ? "ry" : "rx"), paint);
 							break;
 						case "line":
 							canvas.DrawLine(Attr("x1"), Attr("y1"), Attr("x2"), Attr("y2"), paint);

@@ -119,8 +119,8 @@ public static class ImageEngine
                     // The hash mixes coordinates and seed with multiplies and xor-shifts; equal
                     // inputs always give equal grain.
                     var hash = unchecked(x * 73856093 ^ y * 19349663 ^ recipe.Seed);
-                    hash = unchecked((hash ^ ((int)((uint)hash >>> 13))) * 0x4BF19F61);
-                    var value = ((hash ^ (int)((uint)hash >>> 16)) & 0xffff) / 65535f;
+                    hash = unchecked((hash ^ (hash >>> 13)) * 0x4BF19F61);
+                    var value = ((hash ^ (hash >>> 16)) & 0xffff) / 65535f;
                     // Noise is centred on zero; at full grain and amount the spread is ±0.016.
                     var noise = (value - .5f) * grain * recipe.LookAmount / 100f * .032f;
                     for (var channel = 0; channel < 3; channel++)

@@ -26,12 +26,11 @@ namespace Konbini.Core
                 throw new InvalidDataException("select at least one preset setting");
             // Returns a copy with the trimmed name and validated recipe; this instance is left
             // unchanged.
-            var preset = this with
+            return this with
             {
                 Name = name,
                 Recipe = Recipe?.Validate() ?? throw new InvalidDataException("missing preset recipe"),
             };
-            return preset;
         }
 
         public static UserPreset Capture(

@@ -237,7 +237,7 @@ internal sealed class EditorHost
                     Start(id, r, op); return;
                 default: throw new InvalidDataException("unknown editor command");
             }
-            Save(); Write(new { id, result = (object)State() });
+            Save(); Write(new { id, result = State() });
         }
         catch (Exception error) { Write(new { id, error = error.Message }); }
     }

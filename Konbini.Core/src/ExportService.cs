@@ -76,32 +76,32 @@ public sealed class ExportService(IPhotoDecoder decoder)
             }
             // The unframed, full-size 16-bit TIFF path writes the developed image directly and
             // needs no intermediate bitmap, hence null there.
-            using var singleFloat = format == ExportFormat.Tiff16 && item.Edit.Frame == FrameMode.None && options.Resolution == ExportResolution.Original ? null : format == ExportFormat.Tiff16 ? ImageEngine.ToFloatBitmap(developed) : ImageEngine.ToBitmap(developed);
+            using var sharedBitmap = format == ExportFormat.Tiff16 && item.Edit.Frame == FrameMode.None && options.Resolution == ExportResolution.Original ? null : format == ExportFormat.Tiff16 ? ImageEngine.ToFloatBitmap(developed) : ImageEngine.ToBitmap(developed);
             for (var page = 0; page < pages; page++)
             {
                 cancellation.ThrowIfCancellationRequested();
                 // Maps page progress into the 0.5 to 0.99 band; with 2 pages, page 1 at fraction
                 // 0.5 reports 0.5 + 0.49 * 1.5 / 2 = 0.8675.
-                void Pixels(double fraction) => progress?.Report(new TransferProgress($"encoding {page + 1} / {pages}", .5 + .49 * (page + fraction) / pages, false));
-                Pixels(0);
+                void ReportPage(double fraction) => progress?.Report(new TransferProgress($"encoding {page + 1} / {pages}", .5 + .49 * (page + fraction) / pages, false));
+                ReportPage(0);
                 if (format == ExportFormat.Tiff16 && item.Edit.Frame == FrameMode.None && options.Resolution == ExportResolution.Original)
                 {
-                    TiffCodec.Write(streams[page], developed, cancellation, Pixels);
+                    TiffCodec.Write(streams[page], developed, cancellation, ReportPage);
                     metadata?.ApplyTiff(streams[page], developed.Width, developed.Height);
                     cancellation.ThrowIfCancellationRequested();
                     streams[page].Flush(true);
-                    Pixels(1);
+                    ReportPage(1);
                     continue;
                 }
                 // The unframed case copies the shared bitmap because each page's bitmap is
                 // disposed at the end of the iteration.
-                using var unresized = item.Edit.Frame == FrameMode.None ? singleFloat!.Copy() : FrameEngine.Render(singleFloat!, item.Metadata, item.Edit, page, 4000);
+                using var unresized = item.Edit.Frame == FrameMode.None ? sharedBitmap!.Copy() : FrameEngine.Render(sharedBitmap!, item.Metadata, item.Edit, page, 4000);
                 using var resized = options.Resolution == ExportResolution.Original ? null : options.Resize(unresized);
                 var rendered = resized ?? unresized;
                 cancellation.ThrowIfCancellationRequested();
                 if (format == ExportFormat.Tiff16)
                 {
-                    TiffCodec.Write(streams[page], ImageEngine.FromFloatBitmap(rendered), cancellation, Pixels);
+                    TiffCodec.Write(streams[page], ImageEngine.FromFloatBitmap(rendered), cancellation, ReportPage);
                     metadata?.ApplyTiff(streams[page], rendered.Width, rendered.Height);
                 }
                 else
@@ -115,7 +115,7 @@ public sealed class ExportService(IPhotoDecoder decoder)
                 }
                 cancellation.ThrowIfCancellationRequested();
                 streams[page].Flush(true);
-                Pixels(1);
+                ReportPage(1);
             }
             // Streams are closed before reporting success so the files are complete once the
             // result is returned.

@@ -127,15 +127,15 @@ internal static class RawNative
             // LibRaw's processed image header has an int type at offset 0, 16-bit height, width,
             // colours and bits at offsets 4 to 10, an int data size at 12, and pixel data from 16.
             // Type 2 is a bitmap.
-            var totalSize = Marshal.ReadInt32(memory);
+            var type = Marshal.ReadInt32(memory);
             var height = (ushort)Marshal.ReadInt16(memory, 4);
             var width = (ushort)Marshal.ReadInt16(memory, 6);
-            var images = (ushort)Marshal.ReadInt16(memory, 8);
+            var colors = (ushort)Marshal.ReadInt16(memory, 8);
             var bits = (ushort)Marshal.ReadInt16(memory, 10);
             var dataSize = (uint)Marshal.ReadInt32(memory, 12);
             // The buffer is read only as 3-channel 16-bit interleaved pixels, and the size check
             // keeps every index below inside the buffer.
-            if (totalSize != 2 || images != 3 || bits != 16 || width == 0 || height == 0 ||
+            if (type != 2 || colors != 3 || bits != 16 || width == 0 || height == 0 ||
                 dataSize < (ulong)width * height * 6)
                 throw new InvalidDataException("unsupported RAW output buffer");
 

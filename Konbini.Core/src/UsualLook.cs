@@ -20,34 +20,34 @@ public sealed class UsualLook : IPhotoLook
     private int resolution = 33;
     private bool encodedGrid;
 
-    internal static (XElement x, byte[] b) Xmp(string p)
+    internal static (XElement Description, byte[] Bytes) Xmp(string path)
     {
         // The file is capped at 64 MiB before it is read, and DTDs and external resolution are
         // refused. The raw bytes are returned as well so the constructor can hash exactly what was
         // parsed.
-        if(new FileInfo(p).Length is>64L<<20)throw new InvalidDataException("profile file is too large");var b=File.ReadAllBytes(p);using var m=new MemoryStream(b);var s=new System.Xml.XmlReaderSettings{DtdProcessing=System.Xml.DtdProcessing.Prohibit,XmlResolver=null};using var r=System.Xml.XmlReader.Create(m,s);return(XDocument.Load(r).Descendants().FirstOrDefault(e=>e.Name.LocalName=="Description")??throw new InvalidDataException("invalid profile XMP"),b);
+        if(new FileInfo(path).Length is>64L<<20)throw new InvalidDataException("profile file is too large");var b=File.ReadAllBytes(path);using var m=new MemoryStream(b);var s=new System.Xml.XmlReaderSettings{DtdProcessing=System.Xml.DtdProcessing.Prohibit,XmlResolver=null};using var r=System.Xml.XmlReader.Create(m,s);return(XDocument.Load(r).Descendants().FirstOrDefault(e=>e.Name.LocalName=="Description")??throw new InvalidDataException("invalid profile XMP"),b);
     }
-    private UsualLook(XElement p, XElement q, byte[] pBytes, byte[] qBytes)
+    private UsualLook(XElement presetXmp, XElement profileXmp, byte[] presetBytes, byte[] profileBytes)
     {
-        preset = Numbers(p); profile = Numbers(q);
-        presetCurves = ReadCurves(p); profileCurves = ReadCurves(q);
-        var look = p.Element(Crs + "Look")?.Elements().FirstOrDefault() ?? throw new InvalidDataException("preset does not reference a color profile");
+        preset = Numbers(presetXmp); profile = Numbers(profileXmp);
+        presetCurves = ReadCurves(presetXmp); profileCurves = ReadCurves(profileXmp);
+        var look = presetXmp.Element(Crs + "Look")?.Elements().FirstOrDefault() ?? throw new InvalidDataException("preset does not reference a color profile");
         ProfileId = Attr(look, "UUID");
         // The preset's Look UUID must match the profile's UUID, compared without regard to case.
-        if (!ProfileId.Equals(Attr(q, "UUID"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("preset/profile identities do not match");
+        if (!ProfileId.Equals(Attr(profileXmp, "UUID"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("preset/profile identities do not match");
         profileAmount = Number(look, "Amount", 1);
-        rgb = BigTable.Parse(Attr(q, "Table_" + Attr(q, "RGBTable")), Attr(q, "RGBTable"));
-        hsv = BigTable.Parse(Attr(q, "Table_" + Attr(q, "LookTable")), Attr(q, "LookTable"));
+        rgb = BigTable.Parse(Attr(profileXmp, "Table_" + Attr(profileXmp, "RGBTable")), Attr(profileXmp, "RGBTable"));
+        hsv = BigTable.Parse(Attr(profileXmp, "Table_" + Attr(profileXmp, "LookTable")), Attr(profileXmp, "LookTable"));
         // Only this one combination of table settings is accepted. Anything else is rejected
         // rather than approximated.
         if (rgb.Type != 1 || rgb.Dimensions != 3 || rgb.Primaries != 2 || rgb.Gamma != 2 || hsv.Type != 0) throw new InvalidDataException("unsupported color-table configuration");
-        foreach (var a in p.Attributes().Where(a => a.Name.LocalName.StartsWith("Table_")))
+        foreach (var a in presetXmp.Attributes().Where(a => a.Name.LocalName.StartsWith("Table_")))
         {
             // Every table in the preset must be type 3 and disabled. The [6..] slice strips the
             // "Table_" prefix.
             var t = BigTable.Parse(a.Value, a.Name.LocalName[6..]); if (t.Type != 3 || !t.DisabledFilter) throw new InvalidDataException("unsupported active filter in this preset");
         }
-        foreach (var c in p.Descendants(Crs + "MaskGroupBasedCorrections")
+        foreach (var c in presetXmp.Descendants(Crs + "MaskGroupBasedCorrections")
             .SelectMany(e => e.Descendants().Where(a => Attr(a, "What") == "Correction")).Where(c => Bool(c, "CorrectionActive")))
         {
             foreach (var m in c.Descendants().Where(e => Attr(e, "What").StartsWith("Mask/")))
@@ -88,12 +88,12 @@ public sealed class UsualLook : IPhotoLook
             // adds 20.
             Blur += Math.Max(0, -Number(c, "LocalSharpness")) * Number(c, "CorrectionAmount", 1);
         }
-        PresetHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pBytes));
-        ProfileHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(qBytes));
+        PresetHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(presetBytes));
+        ProfileHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(profileBytes));
     }
     public static UsualLook Load(string preset, string profile)
     {
-        var (a,b)=Xmp(preset); var (d,e)=Xmp(profile); return new(a,d,b,e);
+        var (presetXmp, presetBytes) = Xmp(preset); var (profileXmp, profileBytes) = Xmp(profile); return new(presetXmp, profileXmp, presetBytes, profileBytes);
     }
     private static string Attr(XElement element, string key) => (string?)element.Attribute(Crs + key) ?? "";
     private static float Number(XElement e, string key, float fallback = 0) =>

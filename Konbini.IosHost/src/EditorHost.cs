@@ -200,7 +200,7 @@ internal sealed class EditorHost
                     string action = Str(r, "action");
                     // The legacy look is checked before the change, so a preset that needs missing
                     // assets leaves the photo untouched.
-                    if (action == "apply") { var previous = PresetStore.Load(root).Presets.First(p => p.Id == Str(r, "presetId")); var result = previous.Apply(Active(r).Edit); if (result.UseLook && result.LookAmount > 0 && LookCatalog.Resolve(result.LookId, legacy) is null) throw new IOException("this preset needs unavailable legacy profile assets"); Active(r).Change(result); }
+                    if (action == "apply") { var preset = PresetStore.Load(root).Presets.First(p => p.Id == Str(r, "presetId")); var result = preset.Apply(Active(r).Edit); if (result.UseLook && result.LookAmount > 0 && LookCatalog.Resolve(result.LookId, legacy) is null) throw new IOException("this preset needs unavailable legacy profile assets"); Active(r).Change(result); }
                     else if (action == "create") PresetStore.Create(root, Str(r, "name"), (PresetParts)r.GetProperty("parts").GetInt32(), Active(r).Edit);
                     else if (action == "update")
                     {
@@ -364,11 +364,11 @@ internal sealed class EditorHost
                             using var image = SKImage.FromBitmap(display); using var data = image.Encode(SKEncodedImageFormat.Png, 100);
                             // The file is named after the request id. The constructor deletes the
                             // cached .png and .jpg files on each start.
-                            string output_path = Path.Combine(cache, id + ".png"); token.ThrowIfCancellationRequested(); File.WriteAllBytes(output_path, data.ToArray());
+                            string outputPath = Path.Combine(cache, id + ".png"); token.ThrowIfCancellationRequested(); File.WriteAllBytes(outputPath, data.ToArray());
                             var curve = recipe!.ToneCurve?.Compile();
                             // 257 samples at i / 256 cover both ends of the curve, 0 and 1
                             // inclusive.
-                            result = new { preview = output_path, originalWidth = decoded.OriginalWidth, originalHeight = decoded.OriginalHeight,
+                            result = new { preview = outputPath, originalWidth = decoded.OriginalWidth, originalHeight = decoded.OriginalHeight,
                                 width = display.Width, height = display.Height, frames = pages, page, inputHistogram, histogram,
                                 curve = curve is null ? Array.Empty<float>() : Enumerable.Range(0, 257).Select(i => curve.At(i / 256f)).ToArray() };
                         }

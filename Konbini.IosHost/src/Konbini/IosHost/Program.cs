@@ -37,15 +37,15 @@ internal class Program
 				using var data = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
 				// Each render can fill two slots: 64 is written only as 32@2x, 1024 only as
 				// 512@2x, and 256 as both 256 and 128@2x.
-				foreach (var base_size in new[] { 16, 32, 128, 256, 512 })
+				foreach (var baseSize in new[] { 16, 32, 128, 256, 512 })
 				{
-					if (size == base_size)
+					if (size == baseSize)
 					{
-						File.WriteAllBytes(Path.Combine(args[1], $"icon_{base_size}x{base_size}.png"), data.ToArray());
+						File.WriteAllBytes(Path.Combine(args[1], $"icon_{baseSize}x{baseSize}.png"), data.ToArray());
 					}
-					if (size == base_size * 2)
+					if (size == baseSize * 2)
 					{
-						File.WriteAllBytes(Path.Combine(args[1], $"icon_{base_size}x{base_size}@2x.png"), data.ToArray());
+						File.WriteAllBytes(Path.Combine(args[1], $"icon_{baseSize}x{baseSize}@2x.png"), data.ToArray());
 					}
 				}
 			}

@@ -99,7 +99,7 @@ public static class ImageEngine
             }
         }
         // The usual looks add their own spatial pass.
-        if (use && look is RefinedUsualLook or ShadowUsualLook)
+        if (isUsualLook)
         {
             // The usual looks' spatial pass runs after the per-pixel look and before grain.
             RefinedUsualLook.ApplySpatial(image, recipe.LookAmount / 100f, usualSpatial, cancellation);

@@ -106,7 +106,7 @@ public sealed class RefinedUsualLook : IPhotoLook
             or UsualSpatialMode.TextureOnly ? PresetTexture * amount : 0;
         var clarity = mode == UsualSpatialMode.ClaritySensitivity ? 0.1f * amount : 0;
         var haze = mode is UsualSpatialMode.Preset or UsualSpatialMode.HazeOnly
-            or UsualSpatialMode.ClaritySensitivity ? 0.05f * amount : 0;
+            or UsualSpatialMode.ClaritySensitivity ? -PresetDehaze * amount : 0;
         LocalContrast.Apply(image, texture, clarity, token);
         // Haze is clamped to 0 to 1 after scaling, so a large amount cannot push it out of range.
         LocalContrast.AddHaze(image, Math.Clamp(haze, 0, 1), token);

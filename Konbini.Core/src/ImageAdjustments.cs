@@ -139,8 +139,8 @@ internal static class ImageAdjustments
         // bounded.
         air = Vector3.Clamp(air, new(0.15f), Vector3.One);
 
-        var t0 = default(float[]);
-        var t1 = default(float[]);
+        var slope = default(float[]);
+        var offset = default(float[]);
         // Negative strength is applied per pixel without the guided filter.
         if (strength > 0)
         {
@@ -159,8 +159,8 @@ internal static class ImageAdjustments
             var eps = 0.001f;
             // The guided filter window is twice the dark-channel radius.
             var radius2 = Math.Max(1, radius * 2);
-            var mean1 = FloatFilters.Blur(luminance, w, h, radius2, token, 1);
-            var meanT = FloatFilters.Blur(transmission, w, h, radius2, token, 1);
+            var meanLuminance = FloatFilters.Blur(luminance, w, h, radius2, token, 1);
+            var meanTransmission = FloatFilters.Blur(transmission, w, h, radius2, token, 1);
             var squared = new float[luminance.Length];
             var product = new float[luminance.Length];
             for (var i = 0; i < luminance.Length; i++)
@@ -174,16 +174,16 @@ internal static class ImageAdjustments
             {
                 // squared now holds the per-window slope: covariance of luminance and transmission
                 // over luminance variance plus eps; eps keeps flat regions from dividing by zero.
-                squared[i] = (product[i] - mean1[i] * meanT[i])
-                    / (MathF.Max(0, squared[i] - mean1[i] * mean1[i]) + eps);
+                squared[i] = (product[i] - meanLuminance[i] * meanTransmission[i])
+                    / (MathF.Max(0, squared[i] - meanLuminance[i] * meanLuminance[i]) + eps);
                 // product now holds the per-window offset, so a * luminance + b reproduces the
                 // mean transmission.
-                product[i] = meanT[i] - squared[i] * mean1[i];
+                product[i] = meanTransmission[i] - squared[i] * meanLuminance[i];
             }
             // Averaging the coefficients before use is the second smoothing step of the guided
-            // filter; t0 and t1 are only filled when strength is positive.
-            t0 = FloatFilters.Blur(squared, w, h, radius2, token, 1);
-            t1 = FloatFilters.Blur(product, w, h, radius2, token, 1);
+            // filter; slope and offset are only filled when strength is positive.
+            slope = FloatFilters.Blur(squared, w, h, radius2, token, 1);
+            offset = FloatFilters.Blur(product, w, h, radius2, token, 1);
         }
 
         Parallel.For(0, image.Height,
@@ -208,8 +208,8 @@ internal static class ImageAdjustments
                         var sx = (x + 0.5f) * w / image.Width - 0.5f;
                         // Transmission is rebuilt from the full-resolution pixel's own luminance,
                         // which lets edges follow the image rather than the coarse grid.
-                        var a = Math.Clamp(FloatFilters.Sample(t0, w, h, sx, sy) * Vector3.Dot(source, Luma)
-                            + FloatFilters.Sample(t1, w, h, sx, sy), 0.25f, 1);
+                        var a = Math.Clamp(FloatFilters.Sample(slope, w, h, sx, sy) * Vector3.Dot(source, Luma)
+                            + FloatFilters.Sample(offset, w, h, sx, sy), 0.25f, 1);
                         // The haze model is inverted as (I - A) / t + A, then blended with the
                         // source by strength.
                         output = Vector3.Lerp(source, Vector3.Clamp((source - air) / a + air, Vector3.Zero, Vector3.One), strength);

@@ -18,12 +18,12 @@ public static class TiffCodec
             tiff.GetFieldDefaulted(TiffTag.PHOTOMETRIC)[0].ToInt() != (int)Photometric.RGB)
         {
             // Any other layout that libtiff can decode is imported as 8-bit RGBA.
-            var raw = new int[checked(width * height)];
-            if (!tiff.ReadRGBAImageOriented(width, height, raw, Orientation.TOPLEFT)) throw new InvalidDataException("TIFF decoding failed");
+            var raster = new int[checked(width * height)];
+            if (!tiff.ReadRGBAImageOriented(width, height, raster, Orientation.TOPLEFT)) throw new InvalidDataException("TIFF decoding failed");
             using var decoded = new SKBitmap(width, height, false);
             for (int y = 0; y < height; y++) for (int x = 0; x < width; x++)
             {
-                int value = raw[y * width + x];
+                int value = raster[y * width + x];
                 // Packed ABGR from libtiff: the low byte is red, then green, then blue. Alpha is
                 // dropped.
                 decoded.SetPixel(x, y, new((byte)value, (byte)(value >> 8), (byte)(value >> 16)));
@@ -52,8 +52,8 @@ public static class TiffCodec
         int orientation = tiff.GetFieldDefaulted(TiffTag.ORIENTATION)[0].ToInt();
         if (orientation != 1)
         {
-            using var raw = ImageEngine.ToBitmap(image);
-            using var oriented = PhotoReader.Orient(raw, orientation);
+            using var unoriented = ImageEngine.ToBitmap(image);
+            using var oriented = PhotoReader.Orient(unoriented, orientation);
             return PhotoReader.FromBitmap(oriented, edge);
         }
         // Small images keep full 16-bit precision. Only larger ones are downscaled through a
